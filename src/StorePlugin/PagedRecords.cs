@@ -48,6 +48,14 @@ namespace StorePlugin
 
 		public static PagedRecords<T> Empty { get; } = new PagedRecords<T>(0, 0, 0, []);
 
+		public PagedRecords(int totalCount, int pageIndex, int pageSize, IEnumerable<T> records)
+		{
+			TotalCount = totalCount;
+			PageIndex = pageIndex;
+			PageSize = pageSize;
+			Records = records;
+		}
+
 
 		public static PagedRecords<T> From(IEnumerable<T> records)
 		{

@@ -90,7 +90,7 @@ namespace StorePlugin
 
 		public void RegisterStore(StoreBase store)
 		{
-			stores.Add(store.Name, store);
+			stores.Add(store.Id, store);
 		}
 
 		public void RegisterStore(Type storeType)

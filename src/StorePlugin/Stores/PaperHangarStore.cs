@@ -8,7 +8,7 @@ namespace StorePlugin.Stores;
 
 class PaperHangarStore : StoreBase
 {
-	private const string ApiBase = "https://hangar.papermc.io/api/v1";
+	private static readonly string ApiBase = Environment.GetEnvironmentVariable("HANGAR_API_URL") ?? "https://hangar.papermc.io/api/v1";
 	private const string PopularMetaCategory = "__POPULAR__";
 	private const string InstalledMetaCategory = "__INSTALLED__";
 	private const string PluginsDir = "plugins";
@@ -186,6 +186,7 @@ class PaperHangarStore : StoreBase
 			return null;
 
 		PaperHangarEntry entry = new PaperHangarEntry(project, versionResult.Result[0]);
+		PopulateInstallInfo(entry);
 
 		EntryCache.Add(id, entry);
 
@@ -297,7 +298,7 @@ class PaperHangarStore : StoreBase
 			try
 			{
 				List<string> extractedPaths = new();
-				await ExtractZipArchiveAsync(tempPath, pluginsDir, filesCreated: extractedPaths);
+				await ExtractZipArchiveAsync(tempPath, pluginsDir, extractedFiles: extractedPaths);
 				installedFiles.AddRange(extractedPaths);
 			}
 			catch (Exception ex)
@@ -309,6 +310,7 @@ class PaperHangarStore : StoreBase
 		else if (extension.Equals(".jar", StringComparison.OrdinalIgnoreCase))
 		{
 			string targetFile = Path.Combine(App.BaseDirectory, PluginsDir, fileName);
+			Directory.CreateDirectory(Path.Combine(App.BaseDirectory, PluginsDir));
 
 			File.Move(tempPath, targetFile, true);
 			installedFiles.Add(fileName);
@@ -367,6 +369,7 @@ class PaperHangarStore : StoreBase
 
 				if (File.Exists(fromPath))
 				{
+					Directory.CreateDirectory(Path.GetDirectoryName(toPath)!);
 					File.Move(fromPath, toPath, true);
 				}
 			}
@@ -383,6 +386,7 @@ class PaperHangarStore : StoreBase
 
 				if (File.Exists(fromPath))
 				{
+					Directory.CreateDirectory(Path.GetDirectoryName(toPath)!);
 					File.Move(fromPath, toPath, true);
 				}
 			}

@@ -15,7 +15,7 @@ namespace StorePlugin.Stores;
 
 internal class SpigetStore : StoreBase
 {
-    public static readonly string ServerBaseURI = "https://api.spiget.org/v2/";
+    public static readonly string ServerBaseURI = Environment.GetEnvironmentVariable("SPIGET_API_URL") ?? "https://api.spiget.org/v2/";
     public static readonly string ResourceBaseURI = "https://spigotmc.org/";
     private const string PopularMetaCategory = "__POPULAR__";
     private const string InstalledMetaCategory = "__INSTALLED__";
@@ -85,7 +85,7 @@ internal class SpigetStore : StoreBase
                     }
                     catch (Exception e)
                     {
-                        return ActionResult.FailureReason($"Failed to delete file {file}: {e.Message}");
+                        return Task.FromResult(ActionResult.FailureReason($"Failed to delete file {file}: {e.Message}"));
                     }
             }
 
@@ -325,6 +325,7 @@ internal class SpigetStore : StoreBase
             {
                 string sourcePath = Path.Combine(pluginsDir, file);
                 string destPath = Path.Combine(disabledPluginsDir, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
                 if (File.Exists(sourcePath))
                     File.Move(sourcePath, destPath, true);
             }
@@ -338,6 +339,7 @@ internal class SpigetStore : StoreBase
             {
                 string sourcePath = Path.Combine(disabledPluginsDir, file);
                 string destPath = Path.Combine(pluginsDir, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
                 if (File.Exists(sourcePath))
                     File.Move(sourcePath, destPath, true);
             }

@@ -202,6 +202,12 @@ public partial class AmpThemesStore : StoreBase
         private ThemeInfo info;
         private string? previewUrl;
 
+        public ThemeStoreItem(ThemeInfo info, string? previewUrl)
+        {
+            this.info = info;
+            this.previewUrl = previewUrl;
+        }
+
         public string Id => info.Name;
         public string Slug => info.Name;
         public string Name => info.Name;

@@ -122,6 +122,12 @@ internal class PaperHangarEntry : IStoreEntry
     [JsonIgnore]
     internal HangarVersion VersionInfo;
 
+    public PaperHangarEntry(HangarProject project, HangarVersion version)
+    {
+        Project = project;
+        VersionInfo = version;
+    }
+
     public string Id => Project.Id;
     public string Slug => Project.Slug;
     public string Name => Project.Name;

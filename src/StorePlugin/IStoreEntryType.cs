@@ -1,0 +1,9 @@
+namespace StorePlugin
+{
+	public interface IStoreEntryType
+	{
+		string Id { get; }
+		string Name { get; }
+		string Description { get; }
+	}
+}
