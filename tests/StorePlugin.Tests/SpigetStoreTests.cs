@@ -94,11 +94,12 @@ public class SpigetStoreTests
     [Fact]
     public async Task PremiumEntriesSayWhatTheyCost()
     {
-        var entry = (await TestHost.Create().Api.GetStoreEntry(Store, "1004"))!;
+        var api = TestHost.Create().Api;
+        var entry = (await api.GetStoreEntry(Store, "1004"))!;
 
         Assert.True(entry.RequiresPayment && entry.RequiresManualInstall);
         Assert.Equal((9.99M, "USD"), (entry.PaymentAmount, entry.PaymentCurrency));
-        Assert.Null(await TestHost.Create().Api.GetStoreEntry(Store, "404"));
+        Assert.Null(await api.GetStoreEntry(Store, "404"));
     }
 
     [Fact]

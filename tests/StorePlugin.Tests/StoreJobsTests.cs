@@ -29,8 +29,8 @@ public class StoreJobsTests
         const string reason = "Entry 1002 is not installed.";
 
         Assert.Equal(reason, (await api.UninstallStoreEntry(store, "1002")).Reason);
-        Assert.Equal(reason, ((Task<ActionResult>)api.SetStoreEntryDisabled(store, "1002", true)).Result.Reason);
-        Assert.Equal(reason, ((Task<ActionResult>)api.SetStoreEntryAutoUpdate(store, "1002", true)).Result.Reason);
+        Assert.Equal(reason, (await (Task<ActionResult>)api.SetStoreEntryDisabled(store, "1002", true)).Reason);
+        Assert.Equal(reason, (await (Task<ActionResult>)api.SetStoreEntryAutoUpdate(store, "1002", true)).Reason);
         Assert.Equal(reason, (await api.UpdateStoreEntry(store, "1002")).Reason);
     }
 
