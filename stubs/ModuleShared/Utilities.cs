@@ -40,8 +40,8 @@ public static class Utilities
 
     public static Task ExtractZipArchiveAsync(string archive, string folder, List<string>? extractedFiles = null)
     {
-        ZipFile.ExtractToDirectory(archive, folder, overwriteFiles: true);
         using var zip = ZipFile.OpenRead(archive);
+        zip.ExtractToDirectory(folder, overwriteFiles: true);
         extractedFiles?.AddRange(zip.Entries.Where(e => e.Name != string.Empty).Select(e => e.FullName.Replace('/', Path.DirectorySeparatorChar)));
         return Task.CompletedTask;
     }
