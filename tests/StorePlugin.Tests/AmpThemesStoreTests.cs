@@ -8,6 +8,9 @@ public class AmpThemesStoreTests
     public async Task ThemesAreBrowsedByTagSearchedAndShown()
     {
         var host = TestHost.Create("CompositeServerStatus");
+        // A theme whose info file is cut short is left out; the others are still listed.
+        string broken = Directory.CreateDirectory(Path.Combine(host.Dir, "WebRoot", "Themes", "AMPThemes", "Broken")).FullName;
+        File.WriteAllText(Path.Combine(broken, "info.json"), "{ \"Name\": \"Broken\", \"Tags\": [\"Dark\"]");
         var api = host.Restart().Api;
 
         Assert.Equal([Store], api.GetAvailableStores().Select(s => s.Id));

@@ -65,6 +65,19 @@ public class SpigetStoreTests
     }
 
     [Fact]
+    public async Task AJarWhoseNameHasASlashIsStillOneFileInPlugins()
+    {
+        var host = TestHost.Create();
+        Apis.Publish("\"name\": \"ChatGuard\"", "\"name\": \"Chat/Guard\"");
+
+        var task = await host.Install(Store, "1002");
+
+        Assert.Equal(TaskState.Success, task.State);
+        Assert.Equal(["Chat_Guard.1002.jar"], host.Files("plugins"));
+        Assert.Equal(["Chat_Guard.1002.jar"], host.Installed(Store, "1002")!.EntryInstalledFiles);
+    }
+
+    [Fact]
     public async Task InstallingAZipExtractsItAndRecordsEveryFile()
     {
         var host = TestHost.Create();

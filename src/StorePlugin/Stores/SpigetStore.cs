@@ -224,7 +224,7 @@ internal class SpigetStore : StoreBase
 
         // Try to get filename
         if (Path.GetExtension(fname) != ext)
-            fname = $"{entry.Name}.{entry.Id}{ext}";
+            fname = $"{string.Join("_", entry.Name.Split(Path.GetInvalidFileNameChars()))}.{entry.Id}{ext}";
 
         string tempPath = Path.Combine(Path.GetTempPath(), $"{entry.Id}-{Guid.NewGuid()}{ext}");
 

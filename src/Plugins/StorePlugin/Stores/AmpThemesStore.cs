@@ -125,7 +125,16 @@ public partial class AmpThemesStore : StoreBase
             if (File.Exists(infoPath))
             {
                 string infoJson = File.ReadAllText(infoPath);
-                var themeInfo = JsonConvert.DeserializeObject<ThemeInfo>(infoJson);
+                ThemeInfo? themeInfo;
+                try
+                {
+                    themeInfo = JsonConvert.DeserializeObject<ThemeInfo>(infoJson);
+                }
+                catch (JsonException e)
+                {
+                    log.Warning($"Could not read theme info {infoPath}: {e.Message}");
+                    continue;
+                }
                 bool hasPreview = File.Exists(Path.Combine(dir, "preview.png"));
 
                 if (themeInfo != null)
