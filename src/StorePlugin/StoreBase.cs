@@ -141,9 +141,7 @@ namespace StorePlugin
 
 			AfterInstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
 
-			var installTask = await InstallEntry(id);
-
-			return installTask;
+			return await InstallEntry(id);
 		}
 
 		public abstract Task SetEntryDisabled(string id, bool disabled);
@@ -174,7 +172,7 @@ namespace StorePlugin
 
 						t.ProgressPercent = (int)((double)doneCount / numRecords * 100);
 
-						t.Speed = (string)($"Updating {doneCount}/{numRecords} store items...");
+						t.Speed = $"Updating {doneCount}/{numRecords} store items...";
 
 						if (t.CancelPending) break;
 

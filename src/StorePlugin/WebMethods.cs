@@ -29,7 +29,7 @@ namespace StorePlugin
 		[RequiresPermissions(StorePermissions.BrowseStores)]
 		public IEnumerable<IStoreInfo> GetAvailableStores()
 		{
-			return stores.Values.Cast<IStoreInfo>();
+			return stores.Values;
 		}
 
 		[JSONMethod]

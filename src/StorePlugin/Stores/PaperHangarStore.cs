@@ -201,9 +201,7 @@ class PaperHangarStore : StoreBase
 			return RunningTask.FailureReason($"No such entry with id {id}");
 
 		string taskName = entry.IsInstalled ? "Updating " + entry.Name + "..." : "Installing " + entry.Name + "...";
-		RunningTask task = RunningTasks.CreateTask(taskName);
-
-		return task.RunAsync(async (task) =>
+		return RunningTasks.CreateTask(taskName).RunAsync(async (task) =>
 		{
 			try
 			{
