@@ -195,9 +195,9 @@ class PaperHangarStore : StoreBase
 
 	public override async Task<RunningTask> InstallEntry(string id)
 	{
-		IStoreEntry? base_entry = await GetEntry(id);
+		IStoreEntry? storeEntry = await GetEntry(id);
 
-		if (base_entry is not PaperHangarEntry entry)
+		if (storeEntry is not PaperHangarEntry entry)
 			return RunningTask.FailureReason($"No such entry with id {id}");
 
 		string taskName = entry.IsInstalled ? "Updating " + entry.Name + "..." : "Installing " + entry.Name + "...";

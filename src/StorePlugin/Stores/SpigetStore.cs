@@ -240,7 +240,7 @@ internal class SpigetStore : StoreBase
             File.SetAttributes(tempPath, FileAttributes.Temporary);
 
         // Try to install plugin
-        List<string> InstalledFiles = [];
+        List<string> installedFiles = [];
         // if is zip, extract
         if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
         {
@@ -252,7 +252,7 @@ internal class SpigetStore : StoreBase
             {
                 List<string> extracted = [];
                 await Utilities.ExtractZipArchiveAsync(tempPath, outPath, extractedFiles: extracted);
-                InstalledFiles.AddRange(extracted);
+                installedFiles.AddRange(extracted);
             }
             catch (Exception e)
             {
@@ -267,7 +267,7 @@ internal class SpigetStore : StoreBase
             Directory.CreateDirectory(Path.Combine(App.BaseDirectory, PluginsDir));
             File.Move(tempPath, outputPath, true);
 
-            InstalledFiles.Add(fname);
+            installedFiles.Add(fname);
 
             // done, remove temp file attributes if on windows
             if (OperatingSystem.IsWindows())
@@ -288,7 +288,7 @@ internal class SpigetStore : StoreBase
             StoreName = "SpigetStore",
             InstalledOn = DateTime.UtcNow,
             InstalledVersion = entry.Version,
-            EntryInstalledFiles = InstalledFiles
+            EntryInstalledFiles = installedFiles
         };
 
         // Add to store
