@@ -325,7 +325,7 @@ class PaperHangarStore : StoreBase
 		InstalledItem installedItem = new()
 		{
 			EntryId = entry.Id,
-			StoreName = "PaperHangarStore",
+			StoreName = Id,
 			InstalledOn = DateTime.UtcNow,
 			InstalledVersion = entry.Version,
 			EntryInstalledFiles = installedFiles

@@ -285,7 +285,7 @@ internal class SpigetStore : StoreBase
         InstalledItem newInstalledItem = new()
         {
             EntryId = entry.Id,
-            StoreName = "SpigetStore",
+            StoreName = Id,
             InstalledOn = DateTime.UtcNow,
             InstalledVersion = entry.Version,
             EntryInstalledFiles = installedFiles
