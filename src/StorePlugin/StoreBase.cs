@@ -139,7 +139,7 @@ namespace StorePlugin
 				return RunningTask.FailureReason($"Failed to uninstall {id}: {uninstallResult.Reason}");
 			}
 
-			AfterInstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
+			AfterUninstallEntry?.Invoke(this, new EventArgs<IStoreEntry>(entry));
 
 			return await InstallEntry(id);
 		}
@@ -151,7 +151,7 @@ namespace StorePlugin
 			return Task.FromResult(RunningTasks.CreateTask("StorePlugin.UpdateAllEntries", "Updating all entries in store")
 				.RunAsync(async t =>
 				{
-					var updates = await GetUpdates();
+					var updates = await GetUpdates(0, int.MaxValue);
 
 					int doneCount = 0;
 

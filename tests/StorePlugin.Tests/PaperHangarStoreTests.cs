@@ -19,13 +19,14 @@ public class PaperHangarStoreTests
     public async Task EntriesAndSearchCarryTheNewestVersion()
     {
         var api = TestHost.Create().Api;
+        await api.GetStoreEntry(Store, "ChatTools"); // shown before, so it is ready first
 
         var popular = await api.GetStoreEntriesForCategory(Store, "__POPULAR__", 1, 2);
-        Assert.Equal(["ChatBubbles", "ChatTools"], popular.Records.Select(e => e.Id).Order());
+        Assert.Equal(["ChatBubbles", "ChatTools"], popular.Records.Select(e => e.Id));
         Assert.Equal((4, 1, 2), (popular.TotalCount, popular.PageIndex, popular.PageSize));
 
         var chat = await api.GetStoreEntriesForCategory(Store, "chat");
-        Assert.Equal(["ChatBubbles", "ChatTools"], chat.Records.Select(e => e.Id).Order());
+        Assert.Equal(["ChatTools", "ChatBubbles"], chat.Records.Select(e => e.Id));
         Assert.Equal("2.1.0", chat.Records.Single(e => e.Id == "ChatBubbles").Version);
 
         Assert.Equal(["LandClaim"], (await api.SearchStore(Store, "land")).Records.Select(e => e.Id));

@@ -96,12 +96,15 @@ public class SpigetStoreTests
     public async Task InstallFailuresGiveAReason(string id, string reason)
     {
         var host = TestHost.Create();
+        string[] TempFiles() => [.. Directory.GetFiles(Path.GetTempPath(), $"{id}-*").Order()];
+        var tempFiles = TempFiles();
 
         var task = await host.Install(Store, id);
 
         Assert.Equal((TaskState.Failed, reason), (task.State, task.Reason));
         Assert.Empty(host.Files("plugins"));
         Assert.Null(host.Installed(Store, id));
+        Assert.Equal(tempFiles, TempFiles());
     }
 
     [Fact]

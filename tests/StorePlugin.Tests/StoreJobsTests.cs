@@ -67,6 +67,43 @@ public class StoreJobsTests
         Assert.Equal(["ChatFormatter.1001.jar", "LandClaim-1.5.0.jar"], host.Files("plugins"));
     }
 
+    [Theory]
+    [InlineData("SpigetStore", "1001", "\"id\": 5001", "\"id\": 5101")]
+    [InlineData("PaperHangarStore", "LandClaim", "\"versions\": [\"1.4.0\"]", "\"versions\": [\"1.4.0\", \"1.5.0\"]")]
+    public async Task InstallAndUpdateRaiseEachEventOnceFromTheStore(string storeName, string id, string from, string to)
+    {
+        var host = TestHost.Create();
+        var store = host.Host.Plugin.GetStores().Single(s => s.Id == storeName);
+        List<string> events = [];
+        void Log(object? sender, string name) { lock (events) events.Add(sender == store ? name : $"{name} from {sender}"); }
+        store.BeforeInstallEntry += (sender, e) => Log(sender, "BeforeInstall");
+        store.AfterInstallEntry += (sender, e) => Log(sender, "AfterInstall");
+        store.AfterUninstallEntry += (sender, e) => Log(sender, "AfterUninstall");
+
+        await host.Install(storeName, id);
+        Apis.Publish(from, to);
+        await host.Run(host.Api.UpdateStoreEntry(storeName, id));
+
+        Assert.Equal(["BeforeInstall", "AfterInstall", "AfterUninstall", "BeforeInstall", "AfterInstall"], events);
+    }
+
+    [Fact]
+    public async Task UpdatingAllEntriesUpdatesMoreThanOnePage()
+    {
+        var host = TestHost.Create();
+        string[] ids = Enumerable.Range(1, 51).Select(i => $"Plugin{i}").ToArray();
+        Apis.Publish("\"projects\": [", "\"projects\": [" + string.Concat(ids.Select(id =>
+            $"{{ \"id\": \"{id}\", \"name\": \"{id}\", \"author\": \"a\", \"category\": \"misc\", \"stats\": {{ \"downloads\": 1, \"stars\": 1 }}, \"versions\": [\"1.0\", \"1.1\"] }},")));
+        foreach (string id in ids)
+            host.Data.Add(new InstalledItem { StoreName = "PaperHangarStore", EntryId = id, InstalledVersion = "1.0", EntryInstalledFiles = [] });
+
+        Assert.Single((await host.Api.GetStoreEntriesForCategory("PaperHangarStore", "__INSTALLED__", 1, 50)).Records);
+        await host.Run(host.Api.UpdateStoreEntries("PaperHangarStore"));
+
+        Assert.Equal(51, host.Files("plugins").Count());
+        Assert.All(ids, id => Assert.Equal("1.1", host.Installed("PaperHangarStore", id)!.InstalledVersion));
+    }
+
     [Fact]
     public async Task ScheduledUpdateWithNothingNewerSaysSo()
     {

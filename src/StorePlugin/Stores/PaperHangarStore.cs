@@ -126,14 +126,14 @@ class PaperHangarStore : StoreBase
 					entries.Add(entry);
 			});
 
-		return entries;
+		return entries.OrderBy(e => result.Result.FindIndex(p => p.Id == e.Id)).ToList();
 	}
 
 	public override async Task<PagedRecords<IStoreEntry>> GetEntriesForCategory(IStoreEntryType entryType, string categoryId, int page = 0, int pageSize = 50)
 	{
 		// Handle installed plugins meta-category
 		if (categoryId == InstalledMetaCategory)
-			return await GetInstalledEntries(0, 50);
+			return await GetInstalledEntries(page, pageSize);
 
 		string apiUrl = categoryId == PopularMetaCategory
 			? $"{ApiBase}/projects?limit={pageSize}&offset={page * pageSize}&sort=-downloads"
@@ -281,8 +281,6 @@ class PaperHangarStore : StoreBase
 		if (!await DownloadFileWithProgressAsync(entry.DownloadUrl, tempPath, task, userAgent: UserAgent))
 			return ActionResult.FailureReason($"Failed to download {entry.Name}");
 
-		BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
-
 		if (OperatingSystem.IsWindows())
 			File.SetAttributes(tempPath, FileAttributes.Temporary);
 
@@ -301,6 +299,7 @@ class PaperHangarStore : StoreBase
 			}
 			catch (Exception ex)
 			{
+				File.Delete(tempPath);
 				task?.End(TaskState.CompletedWithErrors, $"Failed to extract {entry.Name}: {ex.Message}");
 				return ActionResult.FailureReason($"Failed to extract {entry.Name}: {ex.Message}");
 			}
@@ -318,6 +317,7 @@ class PaperHangarStore : StoreBase
 		}
 		else
 		{
+			File.Delete(tempPath);
 			task?.End(TaskState.CompletedWithErrors, $"Failed to install entry {entry.Name} - file extension ({extension}) is not a supported type.");
 			return ActionResult.FailureReason($"Unsupported file type for {entry.Name}: {extension}");
 		}
@@ -334,8 +334,6 @@ class PaperHangarStore : StoreBase
 		datastore.Add(installedItem);
 
 		File.Delete(tempPath);
-
-		AfterInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
 
 		return ActionResult.Success;
 	}

@@ -137,7 +137,7 @@ internal class SpigetStore : StoreBase
     {
         // Certain hidden categories trigger special behavior
         if (categoryId == InstalledMetaCategory)
-            return await GetInstalledEntries();
+            return await GetInstalledEntries(page, pageSize);
 
         string url = categoryId == PopularMetaCategory
             ? $"{ServerBaseURI}resources?page={page}&size={pageSize}&sort=-downloads"
@@ -233,8 +233,6 @@ internal class SpigetStore : StoreBase
                 false, UserAgent))
             return ActionResult.FailureReason($"Failed to download {entry.Name}");
 
-        BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
-
         // Set file attributes (Windows: Temporary flag)
         if (OperatingSystem.IsWindows())
             File.SetAttributes(tempPath, FileAttributes.Temporary);
@@ -256,6 +254,7 @@ internal class SpigetStore : StoreBase
             }
             catch (Exception e)
             {
+                File.Delete(tempPath);
                 task?.End(TaskState.Failed, "Failed to extract " + entry.Name + ": " + e.Message);
                 return ActionResult.FailureReason($"Failed to extract {entry.Name}: {e.Message}");
             }
@@ -275,6 +274,7 @@ internal class SpigetStore : StoreBase
         }
         else
         {
+            File.Delete(tempPath);
             task?.End(TaskState.Failed,
                 $"Failed to install entry {entry.Name} - file extension ({ext}) is not a supported type.");
             return ActionResult.FailureReason($"Unsupported file type for {entry.Name}: {ext}");
@@ -296,8 +296,6 @@ internal class SpigetStore : StoreBase
 
         // delete temporary file
         File.Delete(tempPath);
-
-        AfterInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
         return ActionResult.Success;
     }
 
