@@ -82,7 +82,8 @@ public class StoreHost(PluginMain plugin, WebMethodsBase api, HostTasksManager t
         if (result is Task call)
         {
             await call;
-            result = call.GetType().GetProperty("Result")?.GetValue(call);
+            // A plain Task's runtime type may still carry a Result: the internal VoidTaskResult, which is no value.
+            result = call.GetType().GetProperty("Result") is { PropertyType.IsVisible: true } value ? value.GetValue(call) : null;
         }
         if (result is RunningTask task)
             await task.WhenEnded();

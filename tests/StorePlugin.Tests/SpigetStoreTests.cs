@@ -124,7 +124,7 @@ public class SpigetStoreTests
         var host = TestHost.Create();
         await host.Install(Store, "1003");
 
-        await host.Api.SetStoreEntryDisabled(Store, "1003", true);
+        Assert.Null(await host.Host.CallAsync("SetStoreEntryDisabled", $"StoreName={Store}", "EntryId=1003", "Disabled=true"));
         Assert.Empty(host.Files("plugins"));
         Assert.Equal(2, host.Files("plugins.disabled").Count());
         Assert.True(host.Installed(Store, "1003")!.Disabled);
